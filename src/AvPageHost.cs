@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Annotations;
 using System.Windows.Annotations.Storage;
-using System.Windows.Annotations.Serializer;
 using System.Windows.Controls.Primitives;
 using System.Windows.Ink;
 using System.Windows.Input;

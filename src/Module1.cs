@@ -9,7 +9,9 @@ using System.Windows.Annotations;
 using System.Windows.Annotations.Storage;
 using System.Windows.Controls;
 using System.Windows.Documents;
+using System.Windows.Interop;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Printing;
 using System.Windows.Xps.Packaging;
 using System.Runtime.InteropServices;
@@ -21,6 +23,8 @@ internal partial class Module1 {
     private const uint WM_LBUTTONUP = 0x0202;
     private const uint MK_LBUTTON = 0x0001;
     private const uint WM_ANNOTCHANGED = 0x6400;
+    private const int WS_CHILD = 0x40000000;
+    private const int WS_VISIBLE = 0x10000000;
 
     private const int PageCountOffset = 4;
     private const int FilePathOffset = 8;
@@ -107,11 +111,88 @@ internal partial class Module1 {
         return ConvertFile(szSrcFileName, szDestPath, szDestName, nType, -1, pnCount, 0);
     }
     
+    internal static unsafe int ConvertFile(sbyte *szSrcFileName, sbyte *szDestPath, sbyte *szDestName, int nType, int nPage, int *pnCount, int nDpi)
+    {
+        string[] extensions = { "bmp", "jpg", "png", "tif" };
+        XpsDocument xpsDoc = null;
+        int result = 0;
+        *pnCount = 0;
+        if (nType < 1 || nType > extensions.Length)
+            return 0;
+        try
+        {
+            xpsDoc = new XpsDocument(new string(szSrcFileName), FileAccess.Read);
+            DocumentPaginator paginator = xpsDoc.GetFixedDocumentSequence().DocumentPaginator;
+            double dpi = nDpi != 0 ? nDpi : 96d;
+            int nFirst = nPage == -1 ? 0 : nPage;
+            int nLast = nPage == -1 ? paginator.PageCount - 1 : nPage;
+            for (int i = nFirst; i <= nLast; i++)
+            {
+                DocumentPage page = paginator.GetPage(i);
+                RenderTargetBitmap bitmap = new RenderTargetBitmap((int)(page.Size.Width * dpi / 96d), (int)(page.Size.Height * dpi / 96d), dpi, dpi, PixelFormats.Pbgra32);
+                DrawingVisual background = new DrawingVisual();
+                using (DrawingContext context = background.RenderOpen())
+                    context.DrawRectangle(Brushes.White, null, new Rect(page.Size));
+                bitmap.Render(background);
+                bitmap.Render(page.Visual);
+
+                BitmapEncoder encoder = null;
+                switch (nType)
+                {
+                    case 1:
+                        encoder = new BmpBitmapEncoder();
+                        break;
+                    case 2:
+                        encoder = new JpegBitmapEncoder();
+                        break;
+                    case 3:
+                        encoder = new PngBitmapEncoder();
+                        break;
+                    case 4:
+                        encoder = new TiffBitmapEncoder();
+                        break;
+                }
+                encoder.Frames.Add(BitmapFrame.Create(bitmap));
+                string destFileName = Path.Combine(new string(szDestPath), new string(szDestName) + (i + 1) + "." + extensions[nType - 1]);
+                using (FileStream stream = new FileStream(destFileName, FileMode.Create))
+                    encoder.Save(stream);
+                (*pnCount)++;
+            }
+            result = 1;
+        }
+        catch (Exception)
+        {
+        }
+        finally
+        {
+            if (xpsDoc != null)
+                xpsDoc.Close();
+        }
+        return result;
+    }
+
     internal static unsafe int PrintXPS(sbyte *szFileName, sbyte *szPrinterName)
     {
         return Print(szFileName, szPrinterName);
     }
     
+    internal static unsafe HWND__ *GetHwnd(HWND__ *hParentWnd, int x, int y, int nWidth, int nHeight)
+    {
+        HwndSourceParameters parameters = new HwndSourceParameters("PMXps", nWidth, nHeight);
+        parameters.PositionX = x;
+        parameters.PositionY = y;
+        parameters.WindowStyle = WS_CHILD | WS_VISIBLE;
+        parameters.ParentWindow = (IntPtr)hParentWnd;
+        AvPageHost.hParentWnd = hParentWnd;
+        AvPageHost.hostedPage = new AvPage(new AvCmdAction(hParentWnd));
+        AvPageHost.hostedPage.Width = nWidth;
+        AvPageHost.hostedPage.Height = nHeight;
+        AvPageHost.source = new HwndSource(parameters);
+        AvPageHost.source.SizeToContent = SizeToContent.WidthAndHeight;
+        AvPageHost.source.RootVisual = AvPageHost.hostedPage;
+        return (HWND__ *)AvPageHost.source.Handle.ToPointer();
+    }
+
     internal static unsafe CPMXpsWnd *InitWnd(CPMXpsWnd *wnd)
     {
         *(HWND__ **)wnd = null;
@@ -374,6 +455,7 @@ internal partial class Module1 {
             AvPageHost.hostedPage.XpsDoc = new XpsDocument(filePathName, FileAccess.Read);
             XpsDocument xpsDoc = AvPageHost.hostedPage.XpsDoc;
             AvPageHost.hostedPage.XpsDocumentViewer.Document = xpsDoc.GetFixedDocumentSequence();
+            *nCount = AvPageHost.hostedPage.XpsDocumentViewer.Document.DocumentPaginator.PageCount;
             AvPageHost.hostedPage.XpsDocumentViewer.Zoom = 100d;
             AvPageHost.hostedPage.XpsDocumentViewer.Focus();
         }
