@@ -416,6 +416,11 @@ internal partial class Module1 {
             PrintQueue queue = GetPrintQueue(szPrinterName);
             if (queue != null)
                 PrintQueue.CreateXpsDocumentWriter(queue).Write(sequence);
+            else
+            {
+                xpsDoc.Close();
+                return 0;
+            }
         }
         catch (Exception ex)
         {
@@ -459,7 +464,7 @@ internal partial class Module1 {
             AvPageHost.hostedPage.XpsDocumentViewer.Zoom = 100d;
             AvPageHost.hostedPage.XpsDocumentViewer.Focus();
         }
-        catch (OverflowException)
+        catch (Exception)
         {
             return 0;
         }
