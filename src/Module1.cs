@@ -32,79 +32,79 @@ internal partial class Module1 {
 
     [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int lstrcmpA(sbyte* p0 , sbyte* p1 );
+    public static extern unsafe int lstrcmpA(sbyte *lpString1, sbyte *lpString2);
     
     [DllImport("user32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int PostMessageA(HWND__* p0 , uint p1 , uint p2 , int p3 );
+    public static extern unsafe int PostMessageA(HWND__ *hWnd, uint nMsg, uint wParam, int lParam);
     
     [DllImport("user32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe HWND__* SetFocus(HWND__* p0 );
+    public static extern unsafe HWND__ *SetFocus(HWND__ *hWnd);
     
     [DllImport("user32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int IsWindow(HWND__* p0 );
+    public static extern unsafe int IsWindow(HWND__ *hWnd);
     
     [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int lstrlenA(sbyte* p0 );
+    public static extern unsafe int lstrlenA(sbyte *lpString);
     
     [DllImport("user32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int DestroyWindow(HWND__* p0 );
+    public static extern unsafe int DestroyWindow(HWND__ *hWnd);
     
     [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int DeleteFileA(sbyte* p0 );
+    public static extern unsafe int DeleteFileA(sbyte *lpFileName);
     
     [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe sbyte* lstrcatA(sbyte* p0 , sbyte* p1 );
+    public static extern unsafe sbyte *lstrcatA(sbyte *lpString1, sbyte *lpString2);
     
     [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int CopyFileA(sbyte* p0 , sbyte* p1 , int p2 );
+    public static extern unsafe int CopyFileA(sbyte *lpExistingFileName, sbyte *lpNewFileName, int bFailIfExists);
     
     [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe uint GetTempFileNameA(sbyte* p0 , sbyte* p1 , uint p2 , sbyte* p3 );
+    public static extern unsafe uint GetTempFileNameA(sbyte *lpPathName, sbyte *lpPrefixString, uint uUnique, sbyte *lpTempFileName);
     
     [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe sbyte* lstrcpynA(sbyte* p0 , sbyte* p1 , int p2 );
+    public static extern unsafe sbyte *lstrcpynA(sbyte *lpString1, sbyte *lpString2, int iMaxLength);
     
     [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe byte* _mbsrchr(byte* p0 , uint p1 );
+    public static extern unsafe byte *_mbsrchr(byte *szString, uint nChar);
     
     [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe sbyte* lstrcpyA(sbyte* p0 , sbyte* p1 );
+    public static extern unsafe sbyte *lstrcpyA(sbyte *lpString1, sbyte *lpString2);
     
     [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe uint GetTempPathA(uint p0 , sbyte* p1 );
+    public static extern unsafe uint GetTempPathA(uint nBufferLength, sbyte *lpBuffer);
     
     [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int WritePrivateProfileStringA(sbyte* p0 , sbyte* p1 , sbyte* p2 , sbyte* p3 );
+    public static extern unsafe int WritePrivateProfileStringA(sbyte *lpAppName, sbyte *lpKeyName, sbyte *lpString, sbyte *lpFileName);
     
     [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe sbyte* _itoa(int p0 , sbyte* p1 , int p2 );
+    public static extern unsafe sbyte *_itoa(int nValue, sbyte *szBuffer, int nRadix);
     
     [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe uint GetLongPathNameA(sbyte* p0 , sbyte* p1 , uint p2 );
+    public static extern unsafe uint GetLongPathNameA(sbyte *lpszShortPath, sbyte *lpszLongPath, uint cchBuffer);
     
     [DllImport("user32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int SendMessageA(HWND__* p0 , uint p1 , uint p2 , int p3 );
+    public static extern unsafe int SendMessageA(HWND__ *hWnd, uint nMsg, uint wParam, int lParam);
     
     [DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern void Sleep(uint p0 );
+    public static extern void Sleep(uint dwMilliseconds);
 
     internal static unsafe int SaveAsFile(sbyte *szSrcFileName, sbyte *szDestPath, sbyte *szDestName, int nType, int *pnCount)
     {
