@@ -124,8 +124,8 @@ public class AvPageHost
     public static AvPage hostedPage = null;
     public static HwndSource source = null;
     public static unsafe HWND__* hParentWnd = null;
-    public static Collection<UndoInfo> annotationes = null;
-    public static int annotIndex = 0;
+    public static Collection<UndoInfo> undoList = null;
+    public static int undoIndex = 0;
     public static int bUndoOrRedo = 0;
 
     static AvPageHost()

@@ -531,45 +531,45 @@ internal partial class Module1 {
         }
     }
 
-    internal static unsafe void _annStore_StoreContentChanged(object sender, StoreContentChangedEventArgs e)
+    internal static unsafe void AnnotStore_StoreContentChanged(object sender, StoreContentChangedEventArgs e)
     {
         if (AvPageHost.bUndoOrRedo != 0)
             return;
 
         int nAction = e.Action != StoreContentAction.Deleted ? 1 : 0;
-        if (AvPageHost.annotationes == null)
-            AvPageHost.annotationes = new Collection<UndoInfo>();
+        if (AvPageHost.undoList == null)
+            AvPageHost.undoList = new Collection<UndoInfo>();
 
-        for (int i = AvPageHost.annotationes.Count - 1; i > AvPageHost.annotIndex; i--)
-            AvPageHost.annotationes.RemoveAt(i);
+        for (int i = AvPageHost.undoList.Count - 1; i > AvPageHost.undoIndex; i--)
+            AvPageHost.undoList.RemoveAt(i);
 
         UndoInfo info = new UndoInfo();
         info.nAction = nAction;
         info.ann = e.Annotation;
-        AvPageHost.annotationes.Add(info);
-        AvPageHost.annotIndex = AvPageHost.annotationes.Count - 1;
+        AvPageHost.undoList.Add(info);
+        AvPageHost.undoIndex = AvPageHost.undoList.Count - 1;
 
         if (IsWindow(AvPageHost.hParentWnd) != 0)
             SendMessageA(AvPageHost.hParentWnd, WM_ANNOTCHANGED, 0, 0);
     }
 
-    internal static unsafe void _annStore_AnchorChanged(object sender, AnnotationResourceChangedEventArgs e)
+    internal static unsafe void AnnotStore_AnchorChanged(object sender, AnnotationResourceChangedEventArgs e)
     {
         if (AvPageHost.bUndoOrRedo != 0 || e.Action != AnnotationAction.Removed)
             return;
 
-        if (AvPageHost.annotationes == null)
-            AvPageHost.annotationes = new Collection<UndoInfo>();
+        if (AvPageHost.undoList == null)
+            AvPageHost.undoList = new Collection<UndoInfo>();
 
-        for (int i = AvPageHost.annotationes.Count - 1; i > AvPageHost.annotIndex; i--)
-            AvPageHost.annotationes.RemoveAt(i);
+        for (int i = AvPageHost.undoList.Count - 1; i > AvPageHost.undoIndex; i--)
+            AvPageHost.undoList.RemoveAt(i);
 
         UndoInfo info = new UndoInfo();
         info.nAction = 2;
         info.ann = e.Annotation;
         info.res = e.Resource;
-        AvPageHost.annotationes.Add(info);
-        AvPageHost.annotIndex = AvPageHost.annotationes.Count - 1;
+        AvPageHost.undoList.Add(info);
+        AvPageHost.undoIndex = AvPageHost.undoList.Count - 1;
 
         if (IsWindow(AvPageHost.hParentWnd) != 0)
             SendMessageA(AvPageHost.hParentWnd, WM_ANNOTCHANGED, 0, 0);
@@ -577,28 +577,28 @@ internal partial class Module1 {
 
     internal static void RedoAnnot()
     {
-        if (AvPageHost.hostedPage.AnnotStore == null || AvPageHost.annotationes == null || AvPageHost.annotationes.Count == 0)
+        if (AvPageHost.hostedPage.AnnotStore == null || AvPageHost.undoList == null || AvPageHost.undoList.Count == 0)
             return;
-        int next = AvPageHost.annotIndex + 1;
-        if (next < 0 || next >= AvPageHost.annotationes.Count)
+        int next = AvPageHost.undoIndex + 1;
+        if (next < 0 || next >= AvPageHost.undoList.Count)
             return;
 
-        AvPageHost.annotIndex = next;
-        UndoInfo info = AvPageHost.annotationes[AvPageHost.annotIndex];
+        AvPageHost.undoIndex = next;
+        UndoInfo info = AvPageHost.undoList[AvPageHost.undoIndex];
         if (info != null)
             info.Redo();
     }
 
     internal static void UndoAnnot()
     {
-        if (AvPageHost.hostedPage.AnnotStore == null || AvPageHost.annotationes == null || AvPageHost.annotationes.Count == 0)
+        if (AvPageHost.hostedPage.AnnotStore == null || AvPageHost.undoList == null || AvPageHost.undoList.Count == 0)
             return;
-        int current = AvPageHost.annotIndex;
-        if (current < 0 || current >= AvPageHost.annotationes.Count)
+        int current = AvPageHost.undoIndex;
+        if (current < 0 || current >= AvPageHost.undoList.Count)
             return;
 
-        AvPageHost.annotIndex = current - 1;
-        UndoInfo info = AvPageHost.annotationes[current];
+        AvPageHost.undoIndex = current - 1;
+        UndoInfo info = AvPageHost.undoList[current];
         if (info != null)
             info.Undo();
     }
@@ -619,13 +619,13 @@ internal partial class Module1 {
             page.AnnotStore = new XmlStreamStore(page.AnnotStream);
             if (page.AnnotStore != null)
                 page.AnnotStore.AutoFlush = true;
-            page.AnnotStore.StoreContentChanged += _annStore_StoreContentChanged;
-            page.AnnotStore.AnchorChanged += _annStore_AnchorChanged;
+            page.AnnotStore.StoreContentChanged += AnnotStore_StoreContentChanged;
+            page.AnnotStore.AnchorChanged += AnnotStore_AnchorChanged;
             page.AnnotService.Enable(page.AnnotStore);
 
-            if (AvPageHost.annotationes != null)
-                AvPageHost.annotationes.Clear();
-            AvPageHost.annotIndex = -1;
+            if (AvPageHost.undoList != null)
+                AvPageHost.undoList.Clear();
+            AvPageHost.undoIndex = -1;
         }
         catch (Exception)
         {
