@@ -127,8 +127,4 @@ public class AvPageHost
     public static Collection<UndoInfo> undoList = null;
     public static int undoIndex = 0;
     public static int bUndoOrRedo = 0;
-
-    static AvPageHost()
-    {
-    }
 }

@@ -363,8 +363,8 @@ internal partial class Module1 {
 
     internal static void ResizeView(int nWidth, int nHeight)
     {
-        ((FrameworkElement)AvPageHost.hostedPage).Width = nWidth;
-        ((FrameworkElement)AvPageHost.hostedPage).Height = nHeight;
+        AvPageHost.hostedPage.Width = nWidth;
+        AvPageHost.hostedPage.Height = nHeight;
     }
 
     internal static void ZoomInView()
@@ -456,10 +456,8 @@ internal partial class Module1 {
     {
         try
         {
-            string filePathName = new string(szFilePathName);
-            AvPageHost.hostedPage.XpsDoc = new XpsDocument(filePathName, FileAccess.Read);
-            XpsDocument xpsDoc = AvPageHost.hostedPage.XpsDoc;
-            AvPageHost.hostedPage.XpsDocumentViewer.Document = xpsDoc.GetFixedDocumentSequence();
+            AvPageHost.hostedPage.XpsDoc = new XpsDocument(new string(szFilePathName), FileAccess.Read);
+            AvPageHost.hostedPage.XpsDocumentViewer.Document = AvPageHost.hostedPage.XpsDoc.GetFixedDocumentSequence();
             *nCount = AvPageHost.hostedPage.XpsDocumentViewer.Document.DocumentPaginator.PageCount;
             AvPageHost.hostedPage.XpsDocumentViewer.Zoom = 100d;
             AvPageHost.hostedPage.XpsDocumentViewer.Focus();
@@ -641,7 +639,7 @@ internal partial class Module1 {
         if (store != null)
         {
             store.Flush();
-            ((IDisposable)store).Dispose();
+            store.Dispose();
             stream.Flush();
             long length = stream.Length;
             stream.Close();
@@ -750,7 +748,7 @@ internal partial class Module1 {
         finally
         {
             if (store != null)
-                ((IDisposable)store).Dispose();
+                store.Dispose();
             if (stream != null)
                 stream.Close();
         }
@@ -770,7 +768,7 @@ internal partial class Module1 {
     {
         byte[] buffer = new byte[4096];
         int read;
-        while ((read = source.Read(buffer, 0, 4096)) > 0)
+        while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
             target.Write(buffer, 0, read);
     }
 
